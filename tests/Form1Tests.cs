@@ -1,0 +1,164 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace DOTLCD_DEBUG.Tests
+{
+    /// <summary>
+    /// Drives the real window against the stand-in radio of stubs/Radio, started on a memory file
+    /// written here. Needs a display and stubs/ptymodem.so in LD_PRELOAD, as the README's test
+    /// command gives.
+    /// </summary>
+    public class Form1Tests : IDisposable
+    {
+        private string dir = Path.Combine(Path.GetTempPath(), "dotlcd-" + Guid.NewGuid().ToString("N"));
+        private Process peer;
+
+        public Form1Tests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            if (peer != null)
+            {
+                peer.Kill();
+                peer.WaitForExit();
+            }
+            Directory.Delete(dir, true);
+        }
+
+        /// <summary>
+        /// Starts a program that makes a pseudo-terminal linked at dir/link, and waits for the link.
+        /// </summary>
+        private string StartPeer(string fileName, string arguments, string link)
+        {
+            peer = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false });
+            string path = Path.Combine(dir, link);
+            for (int i = 0; (i < 100) && (File.Exists(path) == false); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return path;
+        }
+
+        private string StartRadio(byte[] memory)
+        {
+            string file = Path.Combine(dir, "memory.bin");
+            File.WriteAllBytes(file, memory);
+            string radio = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Radio.exe");
+            return StartPeer("mono", "\"" + radio + "\" \"" + Path.Combine(dir, "radio") + "\" \"" + file + "\"", "radio");
+        }
+
+        private static byte[] Erased()
+        {
+            byte[] memory = new byte[0x2000];
+            for (int i = 0; i < memory.Length; i++)
+            {
+                memory[i] = 0xFF;
+            }
+            return memory;
+        }
+
+        private static Form1 OpenWindow(string port)
+        {
+            Form1 form = new Form1();
+            form.Show();
+            if (port != null)
+            {
+                Find(form, "comboBoxPort").Text = port;
+            }
+            return form;
+        }
+
+        private static Control Find(Form form, string name)
+        {
+            return form.Controls.Find(name, true)[0];
+        }
+
+        private static void Click(Form form, string button)
+        {
+            ((Button)Find(form, button)).PerformClick();
+        }
+
+        [Fact]
+        public void ReadShowsBothLinesOfTheMemoryFile()
+        {
+            byte[] memory = Erased();
+            memory[0x1EE0] = (byte)'H';
+            memory[0x1EE1] = (byte)'I';
+            Encoding.ASCII.GetBytes("RADIO01").CopyTo(memory, 0x1EE7);
+            using (Form1 form = OpenWindow(StartRadio(memory)))
+            {
+                Click(form, "buttonRead");
+
+                Assert.Equal("Success", Find(form, "labelResult").Text);
+                Assert.Equal("HI", Find(form, "textBoxLine1").Text);
+                Assert.Equal("RADIO01", Find(form, "textBoxLine2").Text);
+            }
+        }
+
+        [Fact]
+        public void WriteCentresTheLinesAndKeepsTheTwoBytesAfterThem()
+        {
+            byte[] memory = Erased();
+            for (int i = 0x1EE0; i < 0x1F00; i++)
+            {
+                memory[i] = (byte)i;
+            }
+            string file = Path.Combine(dir, "memory.bin");
+            using (Form1 form = OpenWindow(StartRadio(memory)))
+            {
+                Find(form, "textBoxLine1").Text = "ABC";
+                Find(form, "textBoxLine2").Text = "";
+                Click(form, "buttonWrite");
+
+                Assert.Equal("Success", Find(form, "labelResult").Text);
+            }
+            byte[] written = File.ReadAllBytes(file);
+            Assert.Equal("  ABC  " + "       ", Encoding.ASCII.GetString(written, 0x1EE0, 14));
+            Assert.Equal(new byte[] { 0xEE, 0xEF }, new byte[] { written[0x1EEE], written[0x1EEF] });
+            for (int i = 0x1EF0; i < 0x1F00; i++)
+            {
+                Assert.Equal(0xFF, written[i]);
+            }
+        }
+
+        [Fact]
+        public void SessionWithNoAnswerOrNoPortEndsInFailure()
+        {
+            string silent = StartPeer("socat", "PTY,link=" + Path.Combine(dir, "silent") + ",raw,echo=0 PTY,raw,echo=0", "silent");
+            using (Form1 form = OpenWindow(silent))
+            {
+                Click(form, "buttonRead");
+                Assert.Equal("Failure", Find(form, "labelResult").Text);
+
+                Find(form, "labelResult").Text = "";
+                Find(form, "comboBoxPort").Text = Path.Combine(dir, "missing");
+                Click(form, "buttonWrite");
+                Assert.Equal("Failure", Find(form, "labelResult").Text);
+            }
+        }
+
+        [Fact]
+        public void NewWindowStartsWithThePortOfTheLastRead()
+        {
+            string port = Path.Combine(dir, "last");
+            using (Form1 form = OpenWindow(port))
+            {
+                Click(form, "buttonRead");
+            }
+            Properties.Settings.Default.Reload();
+
+            using (Form1 form = OpenWindow(null))
+            {
+                Assert.Equal(port, Find(form, "comboBoxPort").Text);
+            }
+        }
+    }
+}
