@@ -58,13 +58,14 @@ namespace DOTLCD_DEBUG.Stubs
         {
             string link = args[0];
             string file = args[1];
-            byte[] memory = new byte[0x2000];
+            byte[] memory;
             if (File.Exists(file))
             {
                 memory = File.ReadAllBytes(file);
             }
             else
             {
+                memory = new byte[0x2000];
                 for (int i = 0; i < memory.Length; i++)
                 {
                     memory[i] = 0xFF;
