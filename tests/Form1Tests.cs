@@ -16,11 +16,13 @@ namespace DOTLCD_DEBUG.Tests
     public class Form1Tests : IDisposable
     {
         private string dir = Path.Combine(Path.GetTempPath(), "dotlcd-" + Guid.NewGuid().ToString("N"));
+        private string memoryFile;
         private Process peer;
 
         public Form1Tests()
         {
             Directory.CreateDirectory(dir);
+            memoryFile = Path.Combine(dir, "memory.bin");
         }
 
         public void Dispose()
@@ -49,10 +51,9 @@ namespace DOTLCD_DEBUG.Tests
 
         private string StartRadio(byte[] memory)
         {
-            string file = Path.Combine(dir, "memory.bin");
-            File.WriteAllBytes(file, memory);
+            File.WriteAllBytes(memoryFile, memory);
             string radio = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Radio.exe");
-            return StartPeer("mono", "\"" + radio + "\" \"" + Path.Combine(dir, "radio") + "\" \"" + file + "\"", "radio");
+            return StartPeer("mono", "\"" + radio + "\" \"" + Path.Combine(dir, "radio") + "\" \"" + memoryFile + "\"", "radio");
         }
 
         private static byte[] Erased()
@@ -111,7 +112,6 @@ namespace DOTLCD_DEBUG.Tests
             {
                 memory[i] = (byte)i;
             }
-            string file = Path.Combine(dir, "memory.bin");
             using (Form1 form = OpenWindow(StartRadio(memory)))
             {
                 Find(form, "textBoxLine1").Text = "ABC";
@@ -120,7 +120,7 @@ namespace DOTLCD_DEBUG.Tests
 
                 Assert.Equal("Success", Find(form, "labelResult").Text);
             }
-            byte[] written = File.ReadAllBytes(file);
+            byte[] written = File.ReadAllBytes(memoryFile);
             Assert.Equal("  ABC  " + "       ", Encoding.ASCII.GetString(written, 0x1EE0, 14));
             Assert.Equal(new byte[] { 0xEE, 0xEF }, new byte[] { written[0x1EEE], written[0x1EEF] });
             for (int i = 0x1EF0; i < 0x1F00; i++)
