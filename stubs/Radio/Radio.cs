@@ -32,6 +32,7 @@ namespace DOTLCD_DEBUG.Stubs
 
         private static byte[] opener = new byte[7] { 0x50, 0xBB, 0xFF, 0x20, 0x14, 0x04, 0x25 };
         private static byte[] ident = new byte[8] { 0xAA, 0x30, 0x79, 0x04, 0x00, 0x05, 0x20, 0xDD };
+        private static byte[] ack = new byte[1] { 0x06 };
         private static int master;
 
         private static byte[] Receive(int count)
@@ -96,7 +97,7 @@ namespace DOTLCD_DEBUG.Stubs
                     {
                         matched = 0;
                         inSession = true;
-                        Send(new byte[1] { 0x06 });
+                        Send(ack);
                     }
                     continue;
                 }
@@ -108,7 +109,7 @@ namespace DOTLCD_DEBUG.Stubs
                         break;
 
                     case 0x06:
-                        Send(new byte[1] { 0x06 });
+                        Send(ack);
                         break;
 
                     case (byte)'S':
@@ -129,7 +130,7 @@ namespace DOTLCD_DEBUG.Stubs
                             byte[] data = Receive(header[2]);
                             Array.Copy(data, 0, memory, header[0] * 256 + header[1], data.Length);
                             File.WriteAllBytes(file, memory);
-                            Send(new byte[1] { 0x06 });
+                            Send(ack);
                         }
                         break;
 
