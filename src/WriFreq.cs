@@ -264,7 +264,7 @@ namespace DOTLCD_DEBUG
                     {
                         case STATE.ReadStep1:
                             sP.Write(reads, 0, 4);
-                            resetRetryCount();
+                            flagRetry = false;
                             timer.Start();
                             state = STATE.ReadStep2;
                             break;
@@ -274,13 +274,13 @@ namespace DOTLCD_DEBUG
                             // 0x40 + 4 = 68 bytes are awaited.
                             if (sP.BytesToRead >= (reads[3] + 4))
                             {
-                                timer.Stop();
-                                resetRetryCount();
                                 sP.Read(bufForData, 0, reads[3] + 4);
                                 // Bytes 1 and 2 must echo the requested address, otherwise the
-                                // reply is dropped.
+                                // reply is dropped and the timer, still running, brings the retry.
                                 if ((bufForData[1] == reads[1]) && (bufForData[2] == reads[2]))
                                 {
+                                    timer.Stop();
+                                    resetRetryCount();
                                     byte[][] dataTemp = new byte[4][]{ new byte[16],
                                                                        new byte[16],
                                                                        new byte[16],
@@ -425,7 +425,7 @@ namespace DOTLCD_DEBUG
                             if (eepAddr == 0x1EC0)
                             {
                                 sP.Write(reads, 0, 4);
-                                resetRetryCount();
+                                flagRetry = false;
                                 timer.Start();
                                 // The write path reuses the ReadStep2 handler below to receive the
                                 // read-back.
@@ -542,11 +542,11 @@ namespace DOTLCD_DEBUG
                         case STATE.ReadStep2:
                             if (sP.BytesToRead >= (reads[3] + 4))
                             {
-                                timer.Stop();
-                                resetRetryCount();
                                 sP.Read(bufForData, 0, reads[3] + 4);
                                 if ((bufForData[1] == reads[1]) && (bufForData[2] == reads[2]))
                                 {
+                                    timer.Stop();
+                                    resetRetryCount();
                                     byte[][] dataTemp = new byte[4][]{ new byte[16],
                                                                        new byte[16],
                                                                        new byte[16],

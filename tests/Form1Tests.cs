@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -126,6 +127,72 @@ namespace DOTLCD_DEBUG.Tests
             for (int i = 0x1EF0; i < 0x1F00; i++)
             {
                 Assert.Equal(0xFF, written[i]);
+            }
+        }
+
+        /// <summary>
+        /// The far end of a socat pair answers the handshake, then each read at 0x1EC0 with the
+        /// address echo of 0x1ED0. The session must drop each reply, ask again on the timer and give
+        /// up after five retries. Asked nothing for three seconds, or asked a seventh time, the far
+        /// end stops socat, which ends a session still running.
+        /// </summary>
+        [Theory]
+        [InlineData("buttonRead")]
+        [InlineData("buttonWrite")]
+        public void ReplyEchoingAnotherAddressIsAskedForFiveTimesMore(string button)
+        {
+            byte[] ack = new byte[1] { 0x06 };
+            byte[] ident = new byte[8] { 0xAA, 0x30, 0x79, 0x04, 0x00, 0x05, 0x20, 0xDD };
+            byte[] wrong = new byte[68];
+            for (int i = 0; i < 68; i++)
+            {
+                wrong[i] = 0xFF;
+            }
+            new byte[4] { (byte)'S', 0x1E, 0xD0, 0x40 }.CopyTo(wrong, 0);
+            string far = StartPeer("socat", "PTY,link=" + Path.Combine(dir, "near") + ",raw,echo=0 PTY,link=" + Path.Combine(dir, "far") + ",raw,echo=0", "far");
+            SerialPort farEnd = new SerialPort(far);
+            farEnd.ReadTimeout = 3000;
+            farEnd.Open();
+            int asked = 0;
+            Thread answer = new Thread(() =>
+            {
+                byte[] request = new byte[7];
+                Action<int> receive = (count) =>
+                {
+                    for (int n = 0; n < count; n += farEnd.Read(request, n, count - n))
+                    {
+                    }
+                };
+                try
+                {
+                    receive(7);
+                    farEnd.Write(ack, 0, 1);
+                    receive(1);
+                    farEnd.Write(ident, 0, 8);
+                    receive(1);
+                    farEnd.Write(ack, 0, 1);
+                    for (; asked < 7; asked++)
+                    {
+                        receive(4);
+                        farEnd.Write(wrong, 0, 68);
+                    }
+                }
+                catch (TimeoutException)
+                {
+                }
+                farEnd.Close();
+                peer.Kill();
+                peer.WaitForExit();
+                peer = null;
+            });
+            answer.Start();
+            using (Form1 form = OpenWindow(Path.Combine(dir, "near")))
+            {
+                Click(form, button);
+                answer.Join();
+
+                Assert.Equal("Failure", Find(form, "labelResult").Text);
+                Assert.Equal(6, asked);
             }
         }
 
