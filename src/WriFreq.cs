@@ -133,6 +133,7 @@ namespace DOTLCD_DEBUG
             }
             catch
             {
+                timer.Stop();
                 return false;
             }
         }
@@ -385,6 +386,7 @@ namespace DOTLCD_DEBUG
                     }
                     else
                     {
+                        timer.Stop();
                         flagTransmitting = false;
                         return false;
                     }
@@ -589,6 +591,7 @@ namespace DOTLCD_DEBUG
                     }
                     else
                     {
+                        timer.Stop();
                         flagTransmitting = false;
                         return false;
                     }
