@@ -143,11 +143,7 @@ namespace DOTLCD_DEBUG.Tests
         {
             byte[] ack = new byte[1] { 0x06 };
             byte[] ident = new byte[8] { 0xAA, 0x30, 0x79, 0x04, 0x00, 0x05, 0x20, 0xDD };
-            byte[] wrong = new byte[68];
-            for (int i = 0; i < 68; i++)
-            {
-                wrong[i] = 0xFF;
-            }
+            byte[] wrong = Erased();
             new byte[4] { (byte)'S', 0x1E, 0xD0, 0x40 }.CopyTo(wrong, 0);
             string far = StartPeer("socat", "PTY,link=" + Path.Combine(dir, "near") + ",raw,echo=0 PTY,link=" + Path.Combine(dir, "far") + ",raw,echo=0", "far");
             SerialPort farEnd = new SerialPort(far);
