@@ -331,7 +331,7 @@ namespace DOTLCD_DEBUG
                                         // as a written line.
                                         if (lenLine1 > 0)
                                         {
-                                            theRadioData.pwrOnMsgLine1 = (string)ASCIIEncoding.GetEncoding("ASCII").GetString(dataTemp[2], 0, lenLine1);
+                                            theRadioData.pwrOnMsgLine1 = ASCIIEncoding.GetEncoding("ASCII").GetString(dataTemp[2], 0, lenLine1);
                                         }
                                         else
                                         {
@@ -340,7 +340,7 @@ namespace DOTLCD_DEBUG
 
                                         if (lenLine2 > 0)
                                         {
-                                            theRadioData.pwrOnMsgLine2 = (string)ASCIIEncoding.GetEncoding("ASCII").GetString(dataTemp[2], 0 + 7, lenLine2);
+                                            theRadioData.pwrOnMsgLine2 = ASCIIEncoding.GetEncoding("ASCII").GetString(dataTemp[2], 0 + 7, lenLine2);
                                         }
                                         else
                                         {
@@ -353,7 +353,7 @@ namespace DOTLCD_DEBUG
                                     // frame and goes straight to the 'E' that ends the session.
                                     if (eepAddr < 0x1EC0)
                                     {
-                                        eepAddr += (ushort)reads[3];
+                                        eepAddr += reads[3];
                                         reads[1] = (byte)(eepAddr >> 8);
                                         reads[2] = (byte)(eepAddr);
                                         sP.Write(reads, 0, 4);
@@ -521,7 +521,7 @@ namespace DOTLCD_DEBUG
                                     // with 'E'.
                                     if (eepAddr < 0x1EC0)
                                     {
-                                        eepAddr += (ushort)writed[3];
+                                        eepAddr += writed[3];
                                         for (int i = 0; i < writed.Length; i++)
                                         {
                                             writes[i] = writed[i];
